@@ -1,0 +1,36 @@
+using System.Xml;
+
+namespace Aras.IOM
+{
+	internal class InternalUtils
+	{
+		internal static XmlDocument CreateXmlDocument()
+		{
+			XmlDocument newDoc = new XmlDocument();
+			newDoc.PreserveWhitespace = true;
+			return newDoc;
+		}
+
+		internal static string GetAttribute(XmlElement element, string attributeName)
+		{
+			string result = element.GetAttribute(attributeName);
+			if (result == null)
+				result = "";
+
+			return result;
+		}
+
+		internal static XmlNodeType GetNodeType(XmlNode node)
+		{
+			int value = (int)node.NodeType;
+			XmlNodeType result = (XmlNodeType)value;
+			return result;
+		}
+
+		internal static bool HasAttribute(XmlElement element, string attrName)
+		{
+			bool result = element.HasAttribute(attrName);
+			return result;
+		}
+	}
+}
