@@ -1,4 +1,6 @@
+using System;
 using System.Globalization;
+using TimeZoneConverter;
 namespace Aras.I18NUtils
 {
 	internal static class I18NSystemInfo
@@ -20,8 +22,12 @@ namespace Aras.I18NUtils
 
 		internal static string CurrentTimeZoneName
 		{
-			// Always returns this fixed zone name, whatever the machine's own time zone is.
-			get { return "Eastern Standard Time"; }
+			// This machine's own zone, under its Windows name where it has one.
+			get
+			{
+				string id = TimeZoneInfo.Local.Id, windowsName;
+				return TZConvert.TryIanaToWindows(id, out windowsName) ? windowsName : id;
+			}
 		}
 	}		 
 }

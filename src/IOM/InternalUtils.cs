@@ -4,6 +4,9 @@ namespace Aras.IOM
 {
 	internal class InternalUtils
 	{
+		internal const string SoapEnvelopeNS = Soap.SoapEnvUri;
+		internal const string I18n_NS = Soap.I18NNamespaceUri;
+
 		internal static XmlDocument CreateXmlDocument()
 		{
 			XmlDocument newDoc = new XmlDocument();

@@ -29,9 +29,9 @@ namespace Aras.IOM
 
         public static readonly string XPathResult = "//Result";
         public static readonly string XPathResultItem = XPathResult + "/Item";
-        public static readonly string XPathFault = "/*[local-name()='Envelope' and (namespace-uri()='" + Aras.Utils.InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
-			+ "/*[local-name()='Body' and (namespace-uri()='" + Aras.Utils.InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
-			+ "/*[local-name()='Fault' and (namespace-uri()='" + Aras.Utils.InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]";
+        public static readonly string XPathFault = "/*[local-name()='Envelope' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
+			+ "/*[local-name()='Body' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
+			+ "/*[local-name()='Fault' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]";
         private const string SERVER_RETURNS_FAULT_IN_INTERNAL_QUERY = "Server returns fault in internal query";
 
         private const int NodeDocMatch = 0x001;
@@ -680,7 +680,7 @@ namespace Aras.IOM
         /// <returns>True if the Item has no results; otherwise false.</returns>
         public bool isEmpty()
         {
-            if (!isError())
+            if (isError())
             {
                 if (getErrorCode() == "0") 
                     return true;

@@ -54,9 +54,7 @@ namespace Aras.IOME
 			Hashtable guids = new Hashtable();
 			ItemCache.FindGuidsInValue(source, guids);
 			int i = 0;
-			// The array is one longer than the number of GUIDs, so its last entry is always null;
-			// anything reading it must skip that null.
-			string[] ret = new string[guids.Count + 1];
+			string[] ret = new string[guids.Count];
 			foreach (string guid in guids.Keys)
 			{
 				ret[i] = guid;
