@@ -71,7 +71,7 @@ namespace ItemServer
 			string file = Path.Combine(outbox, Guid.NewGuid().ToString("N") + ".txt");
 			File.WriteAllText(file, "To: " + identityName + "\nSubject: " + (message == null ? "" : Property(message, "subject")) +
 				"\nItem: " + item.GetAttribute("type") + " " + IdOf(item) + "\n\n" + (message == null ? "" : Property(message, "body")) + "\n");
-			return "<Message>" + file + "</Message>";
+			return "<Message>" + System.Security.SecurityElement.Escape(file) + "</Message>";
 		}
 	}
 }
