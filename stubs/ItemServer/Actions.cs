@@ -108,23 +108,15 @@ namespace ItemServer
 		/// <summary>Answers one request to InnovatorServer.aspx with a SOAP envelope, faults included.</summary>
 		public string Soap(string action, string login, string password, string database, string locale, string timeZone, string body)
 		{
-			try
+			return Guarded(() =>
 			{
 				Session s = Authenticate(login, password, database);
 				s.Locale = locale;
 				s.TimeZone = timeZone;
 				XmlDocument inDom = new XmlDocument();
 				inDom.LoadXml(body);
-				return Envelope(Dispatch(action, inDom, s));
-			}
-			catch (Fault f)
-			{
-				return Envelope(FaultBody(f.Code, f.Message, f.Message));
-			}
-			catch (Exception e)
-			{
-				return Envelope(FaultBody("1", e.Message, e.ToString()));
-			}
+				return Dispatch(action, inDom, s);
+			});
 		}
 
 		/// <summary>Runs a SOAP action as the session's user; returns what goes into the Body.</summary>

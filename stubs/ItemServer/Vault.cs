@@ -27,7 +27,7 @@ namespace ItemServer
 		/// </summary>
 		public string VaultUpload(string contentType, byte[] body)
 		{
-			try
+			return Guarded(() =>
 			{
 				Dictionary<string, string> fields = new Dictionary<string, string>();
 				Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
@@ -40,16 +40,8 @@ namespace ItemServer
 				XmlDocument request = new XmlDocument();
 				request.LoadXml(fields["XMLdata"]);
 				XmlElement item = (XmlElement)request.SelectSingleNode("//*[local-name()='ApplyItem']/Item");
-				return Envelope(Result(Apply(item, null, s)));
-			}
-			catch (Fault f)
-			{
-				return Envelope(FaultBody(f.Code, f.Message, f.Message));
-			}
-			catch (Exception e)
-			{
-				return Envelope(FaultBody("1", e.Message, e.ToString()));
-			}
+				return Result(Apply(item, null, s));
+			});
 		}
 
 		/// <summary>The stored bytes of a File, or null for an unknown file.</summary>
