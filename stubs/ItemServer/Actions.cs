@@ -119,6 +119,23 @@ namespace ItemServer
 			});
 		}
 
+		/// <summary>Answers a SOAP action with an envelope: its result, or the fault it raised.</summary>
+		public static string Guarded(Func<string> answer)
+		{
+			try
+			{
+				return Envelope(answer());
+			}
+			catch (Fault f)
+			{
+				return Envelope(FaultBody(f.Code, f.Message, f.Message));
+			}
+			catch (Exception e)
+			{
+				return Envelope(FaultBody("1", e.Message, e.ToString()));
+			}
+		}
+
 		/// <summary>Runs a SOAP action as the session's user; returns what goes into the Body.</summary>
 		public string Dispatch(string action, XmlDocument inDom, Session s)
 		{
@@ -155,7 +172,7 @@ namespace ItemServer
 
 		public string ValidateUserResult(Session s)
 		{
-			string serverZone = (string)settings["time_zone"] ?? I18NSystemInfoName();
+			string serverZone = TimeZoneInfo.Local.Id;
 			string clientZone = string.IsNullOrEmpty(s.TimeZone) ? serverZone : s.TimeZone;
 			string locale = (s.Locale ?? "").Split(',')[0];
 			int offset = DateTimeConverter.OffsetBetweenTimeZones(clientZone, serverZone);
@@ -164,13 +181,6 @@ namespace ItemServer
 				"<default_language_code>en</default_language_code><default_language_suffix>_en</default_language_suffix>" +
 				"<time_zone>" + SecurityElement.Escape(clientZone) + "</time_zone>" +
 				"<corporate_to_local_offset>" + offset + "</corporate_to_local_offset></i18nsessioncontext>");
-		}
-
-		/// <summary>The server's own zone, under its Windows name where it has one.</summary>
-		private static string I18NSystemInfoName()
-		{
-			string id = TimeZoneInfo.Local.Id, windowsName;
-			return TimeZoneConverter.TZConvert.TryIanaToWindows(id, out windowsName) ? windowsName : id;
 		}
 
 		private void UnlockAll(string userId)

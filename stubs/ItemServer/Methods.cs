@@ -48,23 +48,6 @@ namespace ItemServer
 			XmlNode body = outDom.SelectSingleNode("/*[local-name()='Envelope']/*[local-name()='Body']");
 			return body != null ? body.InnerXml : Result(outDom.DocumentElement.LocalName == "Result" ? outDom.DocumentElement.InnerXml : outDom.DocumentElement.OuterXml);
 		}
-
-		/// <summary>Answers a SOAP action with an envelope: its result, or the fault it raised.</summary>
-		public static string Guarded(Func<string> answer)
-		{
-			try
-			{
-				return Envelope(answer());
-			}
-			catch (Fault f)
-			{
-				return Envelope(FaultBody(f.Code, f.Message, f.Message));
-			}
-			catch (Exception e)
-			{
-				return Envelope(FaultBody("1", e.Message, e.ToString()));
-			}
-		}
 	}
 
 	/// <summary>The server side's connection: actions run in this server as the calling user.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Threading;
+using Aras.I18NUtils;
 using Aras.IOM;
 using Xunit;
 
@@ -243,6 +244,7 @@ public class ServerTests
 			I18NSessionContext context = inn.getI18NSessionContext();
 			Assert.Equal("de-DE", context.GetLocale());
 			Assert.Equal("en", context.GetLanguageCode());
+			Assert.Equal((int)TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMinutes, DateTimeConverter.OffsetBetweenTimeZones(context.GetTimeZone(), null));
 			Assert.Equal("1234.5", context.ConvertToNeutral("1.234,5", "decimal"));
 			Assert.Equal("1,5", context.ConvertFromNeutral("1.5", "float"));
 			Assert.Equal("2026-03-01T00:00:00", context.ConvertToNeutral("01.03.2026", "date", "short_date"));
