@@ -407,8 +407,9 @@ namespace ItemServer
 					continue;
 				XmlElement prop = (XmlElement)item.AppendChild(doc.CreateElement(col.Key));
 				string relatedType = col.Key == "related_id" && expandRelated ? store.TypeOf(col.Value) : null;
-				if (relatedType != null && store.Row(relatedType, col.Value) != null)
-					prop.AppendChild(doc.ImportNode(ItemElement(relatedType, store.Row(relatedType, col.Value), null, false), true));
+				Dictionary<string, string> related = relatedType == null ? null : store.Row(relatedType, col.Value);
+				if (related != null)
+					prop.AppendChild(doc.ImportNode(ItemElement(relatedType, related, null, false), true));
 				else
 					prop.InnerText = col.Value;
 			}
