@@ -28,7 +28,8 @@ namespace ItemServer
 
 	public partial class Actions
 	{
-		public const string EnvelopeStart = "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:i18n=\"http://www.vendor.example/I18N\"><SOAP-ENV:Body>";
+		public const string I18NNamespace = "http://www.vendor.example/I18N";
+		public const string EnvelopeStart = "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:i18n=\"" + I18NNamespace + "\"><SOAP-ENV:Body>";
 		public const string EnvelopeEnd = "</SOAP-ENV:Body></SOAP-ENV:Envelope>";
 
 		private readonly Store store;
@@ -320,6 +321,7 @@ namespace ItemServer
 			if (!props.ContainsKey("keyed_name") || props["keyed_name"] == null)
 				props["keyed_name"] = props.ContainsKey("name") && props["name"] != null ? props["name"] : id;
 			store.Insert(type, id, props);
+			SaveTranslations(item, id);
 			ApplyRelationships(item, id, s);
 			return Stored(type, id);
 		}
@@ -328,6 +330,7 @@ namespace ItemServer
 		{
 			string type = item.GetAttribute("type");
 			store.Update(type, row["id"], Properties(item, s));
+			SaveTranslations(item, row["id"]);
 			ApplyRelationships(item, row["id"], s);
 			return Stored(type, row["id"]);
 		}
@@ -388,7 +391,22 @@ namespace ItemServer
 			return Stored(type, row["id"]);
 		}
 
-		/// <summary>The stored item as an Item element, its related_id as the related Item.</summary>
+		/// <summary>Keeps the Item's properties in a language: each element that carries xml:lang.</summary>
+		private void SaveTranslations(XmlElement item, string id)
+		{
+			foreach (XmlNode n in item.ChildNodes)
+			{
+				XmlElement e = n as XmlElement;
+				if (e != null && e.HasAttribute("xml:lang"))
+					store.SaveTranslation(id, e.LocalName, e.GetAttribute("xml:lang"), e.GetAttribute("is_null") == "1" ? null : e.InnerText);
+			}
+		}
+
+		/// <summary>
+		/// The stored item as an Item element: its related_id as the related Item, a property that
+		/// holds another item's id with that item's type and keyed_name, its values in a language
+		/// as i18n elements.
+		/// </summary>
 		public XmlElement Stored(string type, string id)
 		{
 			return ItemElement(type, store.Row(type, id), null, true);
@@ -406,12 +424,28 @@ namespace ItemServer
 				if (select != null && col.Key != "id" && !select.Contains(col.Key))
 					continue;
 				XmlElement prop = (XmlElement)item.AppendChild(doc.CreateElement(col.Key));
-				string relatedType = col.Key == "related_id" && expandRelated ? store.TypeOf(col.Value) : null;
+				string relatedType = col.Key == "id" || col.Key == "keyed_name" ? null : store.TypeOf(col.Value);
 				Dictionary<string, string> related = relatedType == null ? null : store.Row(relatedType, col.Value);
-				if (related != null)
+				if (related != null && col.Key == "related_id" && expandRelated)
 					prop.AppendChild(doc.ImportNode(ItemElement(relatedType, related, null, false), true));
 				else
+				{
 					prop.InnerText = col.Value;
+					string keyedName;
+					if (related == null)
+						continue;
+					prop.SetAttribute("type", relatedType);
+					if (related.TryGetValue("keyed_name", out keyedName))
+						prop.SetAttribute("keyed_name", keyedName);
+				}
+			}
+			foreach (Dictionary<string, string> value in store.Translations(row["id"]))
+			{
+				if (select != null && !select.Contains(value["name"]))
+					continue;
+				XmlElement prop = (XmlElement)item.AppendChild(doc.CreateElement("i18n", value["name"], I18NNamespace));
+				prop.SetAttribute("xml:lang", value["lang"]);
+				prop.InnerText = value["value"];
 			}
 			return item;
 		}

@@ -18,6 +18,7 @@ namespace ItemServer
 			Execute("CREATE TABLE IF NOT EXISTS _ids (id TEXT PRIMARY KEY, type TEXT)");
 			Execute("CREATE TABLE IF NOT EXISTS _sequences (name TEXT PRIMARY KEY, value INTEGER)");
 			Execute("CREATE TABLE IF NOT EXISTS _files (id TEXT PRIMARY KEY, bytes BLOB)");
+			Execute("CREATE TABLE IF NOT EXISTS _i18n (id TEXT, name TEXT, lang TEXT, value TEXT, PRIMARY KEY (id, name, lang))");
 		}
 
 		public static string Quote(string name)
@@ -114,6 +115,7 @@ namespace ItemServer
 		{
 			Execute("DELETE FROM " + Quote(type) + " WHERE id = @p0", id);
 			Execute("DELETE FROM _ids WHERE id = @p0", id);
+			Execute("DELETE FROM _i18n WHERE id = @p0", id);
 		}
 
 		public string TypeOf(string id)
@@ -144,6 +146,18 @@ namespace ItemServer
 				}
 			}
 			return rows;
+		}
+
+		/// <summary>Keeps an item's property value in a language; a null value is kept as NULL.</summary>
+		public void SaveTranslation(string id, string name, string lang, string value)
+		{
+			Execute("INSERT OR REPLACE INTO _i18n (id, name, lang, value) VALUES (@p0, @p1, @p2, @p3)", id, name, lang, value);
+		}
+
+		/// <summary>An item's property values in a language, NULL ones left out: name, lang and value.</summary>
+		public List<Dictionary<string, string>> Translations(string id)
+		{
+			return Query("SELECT name, lang, value FROM _i18n WHERE id = @p0 AND value IS NOT NULL", new object[] { id });
 		}
 
 		public long NextSequence(string name)

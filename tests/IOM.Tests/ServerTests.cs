@@ -143,6 +143,12 @@ public class ServerTests
 
 		Item old = inn.getItemById("Part", stored.getID()).getRelationships("Part BOM", "quantity", "quantity");
 		Assert.Equal("2", old.getItemByIndex(0).getProperty("quantity"));
+
+		Item document = inn.newItem("Document", "add");
+		document.createPropertyItem("owned_by_id", "Part", "get").setProperty("item_number", "REL-1");
+		Item owner = inn.getItemById("Document", document.apply().getID()).getPropertyItem("owned_by_id");
+		Assert.Equal(stored.getID(), owner.getID());
+		Assert.Equal("Part", owner.getType());
 	}
 
 	[Fact]
@@ -251,11 +257,14 @@ public class ServerTests
 			Assert.Equal("01.03.2026", context.ConvertFromNeutral("2026-03-01T10:00:00", "date", "short_date"));
 			Assert.Equal("dd.MM.yyyy", context.GetUIDatePattern("short_date"));
 
-			Item part = inn.newItem("Part");
+			Item part = inn.newItem("Part", "add");
 			part.setProperty("name", "Teil", "de");
 			part.setProperty("name", "Part", "en");
 			Assert.Equal("Teil", part.getProperty("name", null, "de"));
 			Assert.Equal("Part", part.getProperty("name", null, "en"));
+			Item stored = inn.getItemById("Part", part.apply().getID());
+			Assert.Equal("Teil", stored.getProperty("name", null, "de"));
+			Assert.Equal("Part", stored.getProperty("name", null, "en"));
 		}
 		finally
 		{
