@@ -431,12 +431,13 @@ namespace ItemServer
 				else
 				{
 					prop.InnerText = col.Value;
-					string keyedName;
-					if (related == null)
-						continue;
-					prop.SetAttribute("type", relatedType);
-					if (related.TryGetValue("keyed_name", out keyedName))
-						prop.SetAttribute("keyed_name", keyedName);
+					if (related != null)
+					{
+						string keyedName;
+						prop.SetAttribute("type", relatedType);
+						if (related.TryGetValue("keyed_name", out keyedName))
+							prop.SetAttribute("keyed_name", keyedName);
+					}
 				}
 			}
 			foreach (Dictionary<string, string> value in store.Translations(row["id"]))
