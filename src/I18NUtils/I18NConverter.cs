@@ -295,9 +295,7 @@ namespace Aras.I18NUtils
                 {
                     if (dateName == InnovatorDatePatterns.short_date.ToString() || dateName == InnovatorDatePatterns.long_date.ToString())
                         return false;
-                    // Both sides of the or test long_date_time, so short_date_time is never a
-                    // match here.
-                    if (dateName == InnovatorDatePatterns.long_date_time.ToString() || dateName == InnovatorDatePatterns.long_date_time.ToString())
+                    if (dateName == InnovatorDatePatterns.short_date_time.ToString() || dateName == InnovatorDatePatterns.long_date_time.ToString())
                         return true;
                 }
             }

@@ -229,9 +229,9 @@ namespace Aras.IOM
 			XmlDocument doc = newXMLDocument();
 			XmlDocument ret = newXMLDocument();
 
-			// The type and id are inserted as attribute text without escaping, so a quote in
-			// either makes the XML invalid and LoadXml throws.
-			doc.LoadXml("<Item type='" + itemTypeName + "' id='" + id + "' />");
+			doc.LoadXml("<Item />");
+			doc.DocumentElement.SetAttribute("type", itemTypeName);
+			doc.DocumentElement.SetAttribute("id", id);
 			ret.LoadXml("<Empty />");
 
 			serverConnection.CallAction("GetItem",
@@ -266,8 +266,7 @@ namespace Aras.IOM
 			XmlDocument ret = newXMLDocument();
 
 			doc.LoadXml("<Item type='" + itemTypeName + "'><keyed_name/></Item>");
-			// Uses InnerText so the keyed name is escaped, unlike the attribute values in
-			// getItemById.
+			// Uses InnerText so the keyed name is escaped.
 			doc.DocumentElement.SelectSingleNode("//keyed_name").InnerText = keyedName;
 			ret.LoadXml("<Empty />");
 

@@ -3082,10 +3082,11 @@ namespace Aras.IOM
 				XmlDocument resultDoc = new XmlDocument();
 				resultDoc.LoadXml("<Empty />");
 				this.serverConnection.CallAction("TransformVaultServerURL", contentDoc, resultDoc);
-				// On a fault the original URL is returned, so the caller's null check does not
-				// catch a failed transformation.
+				// On a fault null is returned, for the caller's null check.
 				if (resultDoc.SelectSingleNode(XPathFault) == null)
 					result = resultDoc.SelectSingleNode(XPathResult).InnerText;
+				else
+					result = null;
 			}
 
 			return result;

@@ -109,7 +109,7 @@ namespace Aras.IOME
 									ass = Assembly.Load(asm_name);
 									break;
 								case "partial":
-									ass = Assembly.LoadFrom(asm_name);
+									ass = Assembly.LoadWithPartialName(asm_name);
 									break;
 								default:
 									ass = Assembly.Load(asm_name);
@@ -201,7 +201,7 @@ namespace Aras.IOME
 				// Compile the template
 				compiler_results = compiler.CompileAssemblyFromSource(icp, new string[] {template});
 
-				if(compiler_results.Errors.Count > 0) 
+				if(compiler_results.Errors.HasErrors || (treat_method_warnings_as_errors && compiler_results.Errors.Count > 0)) 
 				{
 					string sAllErrors = "";
 					TempFileCollection tempFiles = compiler_results.TempFiles;
@@ -361,7 +361,7 @@ namespace Aras.IOME
 							ass = Assembly.Load(asm_name);
 							break;
 						case "partial":
-							ass = Assembly.LoadFrom(asm_name);
+							ass = Assembly.LoadWithPartialName(asm_name);
 							break;
 						default:
 							ass = Assembly.Load(asm_name);

@@ -49,8 +49,8 @@ namespace Aras.Utils
 						CopyStream(fs, stream);
 					}
 					// The response is fetched only to complete the request and surface server
-					// errors; it is never read or disposed.
-					req.GetResponse();
+					// errors; it is closed unread.
+					req.GetResponse().Close();
 				}
 			} catch  {
 				throw new IOException();

@@ -29,6 +29,8 @@ public class MethodTests
 		Item result = inn.applyMethod("Greet", "<who>world</who>");
 		Assert.False(result.isError(), result.ToString());
 		Assert.Equal("Hello world", result.getResult());
+		AddMethod("Warns", "int unused;\nreturn getInnovator().newResult(\"ok\");");
+		Assert.Equal("ok", inn.applyMethod("Warns", "").getResult());
 	}
 
 	[Fact]

@@ -122,6 +122,7 @@ public class ServerTests
 		Item added = AddPart(inn, "ONE-1");
 		Assert.Equal("ONE-1", inn.getItemById("Part", added.getID()).getProperty("item_number"));
 		Assert.Equal(added.getID(), inn.getItemByKeyedName("Part", "ONE-1 name").getID());
+		Assert.Null(inn.getItemById("Part", "O'Brien"));
 	}
 
 	[Fact]
