@@ -109,8 +109,7 @@ namespace Aras.I18NUtils
 			if(String.Equals(tzname1, tzname2)) return 0;
 			DateTime dt1 = TimeZoneInformation.FromUniversalTime(tzname1, utcdt);
 			DateTime dt2 = TimeZoneInformation.FromUniversalTime(tzname2, utcdt);
-			int result = (int)Math.Round((dt1 - dt2).TotalMinutes);
-			return result;
+			return (int)Math.Round((dt1 - dt2).TotalMinutes);
 		}
 	}
 }

@@ -366,9 +366,7 @@ namespace Aras.I18NUtils
 
 		internal static string parseFromDate( DateTime dt, String ptrn, DateTimeFormatInfo dtfi)
 		{
-			string rv = dt.ToString( ptrn, dtfi );
-
-			return rv;
+			return dt.ToString( ptrn, dtfi );
 		}
 
 		internal static bool isValueNumber( string val, string locale )
@@ -407,8 +405,7 @@ namespace Aras.I18NUtils
 		internal static bool isValueDouble( string val, CultureInfo ci )
 		{
 			double i;
-			bool rv = double.TryParse( val, NumberStyles.Float, ci.NumberFormat, out i );
-			return rv;
+			return double.TryParse( val, NumberStyles.Float, ci.NumberFormat, out i );
 		}
 
 		internal static string parseFromDouble( double val, CultureInfo ci )

@@ -111,9 +111,7 @@ namespace Aras.IOM
 		/// <returns>New item of the specified Item type.</returns>
 		public Item newItem(string itemTypeName)
 		{
-			Item item = new Item(serverConnection, itemTypeName);
-
-			return item;
+			return new Item(serverConnection, itemTypeName);
 		}
 
 		/// <summary>
@@ -124,9 +122,7 @@ namespace Aras.IOM
 		/// <returns>New item of the specified Item type with the specified action.</returns>
 		public Item newItem(string itemTypeName, string action)
 		{
-			Item item = new Item(serverConnection, itemTypeName, action);
-
-			return item;
+			return new Item(serverConnection, itemTypeName, action);
 		}
 
         /// <summary>
@@ -168,10 +164,6 @@ namespace Aras.IOM
             XmlNode r = o.dom.SelectSingleNode("/*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/Result");
             // InnerText escapes the text, so markup in it is stored as literal characters.
             r.InnerText = text;
-
-			// This copy is never returned or used; the result is built entirely in o.dom.
-			XmlDocument xdoc = new XmlDocument();
-			xdoc.LoadXml(o.dom.OuterXml);
 
             return o;
         }

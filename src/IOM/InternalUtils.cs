@@ -25,15 +25,12 @@ namespace Aras.IOM
 
 		internal static XmlNodeType GetNodeType(XmlNode node)
 		{
-			int value = (int)node.NodeType;
-			XmlNodeType result = (XmlNodeType)value;
-			return result;
+			return node.NodeType;
 		}
 
 		internal static bool HasAttribute(XmlElement element, string attrName)
 		{
-			bool result = element.HasAttribute(attrName);
-			return result;
+			return element.HasAttribute(attrName);
 		}
 	}
 }

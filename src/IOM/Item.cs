@@ -213,7 +213,7 @@ namespace Aras.IOM
         /// <returns>The result of the method invocation.</returns>
         public Item apply()
         {
-            return apply((string)null, (Hashtable)null);
+            return apply(null, null);
         }
         
         // <summary>
@@ -223,7 +223,7 @@ namespace Aras.IOM
         /// <returns>The result of the method invocation.</returns>
         public Item apply(string action)
         {
-            return apply(action, (Hashtable)null);
+            return apply(action, null);
         }
 
         // <summary>
@@ -260,7 +260,7 @@ namespace Aras.IOM
                 // The caller's Hashtable is only read here. Each entry is written as a property by
                 // ToString(), so a null value throws.
                 Hashtable argumentsObject = Hashtable.Synchronized(argsObject);
-				IDictionaryEnumerator dictionaryEnumerator = (IDictionaryEnumerator)argumentsObject.GetEnumerator();
+				IDictionaryEnumerator dictionaryEnumerator = argumentsObject.GetEnumerator();
                 while (dictionaryEnumerator.MoveNext())
                 {
                     setProperty(dictionaryEnumerator.Key.ToString(), dictionaryEnumerator.Value.ToString());
@@ -335,19 +335,15 @@ namespace Aras.IOM
 			// are accepted.
 			string lowerCaseType = type.Trim().ToLower(CultureInfo.InvariantCulture);
             if (lowerCaseType == "url")
-            {
-                string url = xslStylesheet;
-                t.Load(url);
-            }
+                t.Load(xslStylesheet);
             else if (lowerCaseType == "text")
                 t.Load(new System.Xml.XmlTextReader(new StringReader(xslStylesheet)) { XmlResolver = null });
 
             using (MemoryStream results = new MemoryStream())
             {
-                XmlDocument source = this.dom;
                 // The transform reads a serialized copy of the whole document, not just this node,
                 // so every item in it is visible to the stylesheet.
-                t.Transform(new System.Xml.XmlTextReader(new StringReader(source.OuterXml)) { XmlResolver = null }, (XsltArgumentList)null, results);
+                t.Transform(new System.Xml.XmlTextReader(new StringReader(this.dom.OuterXml)) { XmlResolver = null }, null, results);
                 // The stream is rewound before reading. Without this, the reader would start at
                 // the end and return an empty string.
                 results.Position = 0;
@@ -669,9 +665,7 @@ namespace Aras.IOM
         /// <returns>True if the Item is an error; otherwise false.</returns>
         public bool isError()
         {
-			int resultCode = ((dom != null) && (dom.SelectSingleNode(XPathFault) != null)) ? 1: 0;
-            
-            return resultCode != 0;
+			return (dom != null) && (dom.SelectSingleNode(XPathFault) != null);
         }
 
         // <summary>
@@ -1270,17 +1264,15 @@ namespace Aras.IOM
 		/// <returns>Current user's default vault Id.</returns>
 		private string getDefaultVaultServerId()
 		{
-			string vaultServerId;
 			string uid = serverConnection.GetUserId();
 			// The current user's default_vault is read from the server. A query fault becomes an
 			// exception carrying the fault detail.
 			Item queryUserItem = new Item(serverConnection, "User", "get");
 			queryUserItem.setID(uid);
 			queryUserItem.setAttribute("select", "default_vault");
-			Item c = queryUserItem.apply();
-			if (c.isError()) throw new Exception(c.getErrorDetail());
-			vaultServerId = c.getProperty("default_vault");
-			return vaultServerId;
+			Item queryResultItem = queryUserItem.apply();
+			if (queryResultItem.isError()) throw new Exception(queryResultItem.getErrorDetail());
+			return queryResultItem.getProperty("default_vault");
 		}
 
 		/// <summary>
@@ -1298,8 +1290,7 @@ namespace Aras.IOM
             if (this.getID().Length == 0)
                 throw new Exception("Item ID is not set");
 
-            string effectiveValue = vaultServerId;
-            if (effectiveValue == null || effectiveValue.Trim().Length == 0)
+            if (vaultServerId == null || vaultServerId.Trim().Length == 0)
                 throw new Exception("Specified vault ID is not valid");
 
 			// A missing file, or one the caller cannot see, is rejected before the item is
@@ -1376,11 +1367,11 @@ namespace Aras.IOM
                 Item queryFileItem = newItem("File", "get");
                 queryFileItem.setID(getID());
                 queryFileItem.setAttribute("select", "filename");
-				Item c = queryFileItem.apply();
-                if (c.isError())
-                    return c;
+				Item queryResultItem = queryFileItem.apply();
+                if (queryResultItem.isError())
+                    return queryResultItem;
                 
-                fileName = c.getProperty("filename");
+                fileName = queryResultItem.getProperty("filename");
                 setProperty("filename", fileName);
             }
 
@@ -2932,8 +2923,7 @@ namespace Aras.IOM
                 {
                     //Single item does not hold a reference to a collection; create
                     //the nodeList out of the Item's own path
-                    string xpathSiblings2 = _buildItemXPath(node);
-                    nodeList = dom.SelectNodes(xpathSiblings2);
+                    nodeList = dom.SelectNodes(_buildItemXPath(node));
                     node = null;
                     _fillNodeListArray(xmlNodes);
                 }
@@ -2958,8 +2948,7 @@ namespace Aras.IOM
             // New members always go under the parent of the first collection member. This relies
             // on the sibling checks done before this is called.
             XmlNode parentNode = nodeList[0].ParentNode;
-            XmlNode appendedNode = parentNode.AppendChild(dom.ImportNode(inode, true));
-            return appendedNode;
+            return parentNode.AppendChild(dom.ImportNode(inode, true));
         }
 
         //Builds an Xpath from the specified node back up to the document root,
@@ -3270,8 +3259,7 @@ namespace Aras.IOM
             {
                 createdItem = dom.CreateElement(pname);
             }
-            XmlNode res = node.AppendChild(createdItem);
-            return res;
+            return node.AppendChild(createdItem);
         }
         #endregion
 

@@ -239,9 +239,7 @@ namespace Aras.IOME
 		{
 			object o = Activator.CreateInstance(restype);
 			MethodInfo mi = restype.GetMethod("FNC_method");
-			MethodInfo evalMethod = mi;
-			object instance = o;
-			object result = evalMethod.Invoke(instance, new object[] { inDom, outDom,
+			object result = mi.Invoke(o, new object[] { inDom, outDom,
 					InnovatorServerConnection,
 					InnovatorServerConnection.GetSrvContext()
 				});

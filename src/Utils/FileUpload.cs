@@ -24,8 +24,7 @@ namespace Aras.Utils
 				}
 
 				// Result is 27 dashes plus 14 random symbols, 41 characters in all.
-				string result  = sb.ToString();
-				return result;
+				return sb.ToString();
 			}
 		}
 
@@ -43,7 +42,7 @@ namespace Aras.Utils
 					WebRequest req = WebRequest.Create(uri);
 					req.Method = "PUT";
 					req.Headers.Add("Overwrite", "F");
-					req.Timeout = timeout == -1? -1: timeout;
+					req.Timeout = timeout;
 					req.Credentials = cred != null ? cred : CredentialCache.DefaultCredentials; 
 					using(Stream stream = req.GetRequestStream()) {
 						CopyStream(fs, stream);
