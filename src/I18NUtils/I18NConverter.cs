@@ -96,17 +96,17 @@ namespace Aras.I18NUtils
 			
 			CurrentLocale = locale;
 
-			CultureInfo enCi = currCultureInfo;
+			CultureInfo localeCi = currCultureInfo;
 				
 			InnovatorDataTypes dataTypeEnum = adjustDataType(dataType);
-			InnovatorDatePatterns dataPatternEnum;
+			InnovatorDatePatterns datePatternEnum;
 			if ( datePattern == null ) datePattern = "";
-			dataPatternEnum = adjustDatePattern(datePattern);
-			if (dataPatternEnum != InnovatorDatePatterns.undefined && !String.IsNullOrEmpty(datePattern) )
+			datePatternEnum = adjustDatePattern(datePattern);
+			if (datePatternEnum != InnovatorDatePatterns.undefined && !String.IsNullOrEmpty(datePattern) )
 			{
 				// Only named patterns like short_date become .NET patterns; any other text is
 				// taken as a .NET format string as is.
-				datePattern = GetDotNetDatePattern(datePattern, enCi.Name);
+				datePattern = GetDotNetDatePattern(datePattern, localeCi.Name);
 			}
 			switch(dataTypeEnum)
 			{
@@ -119,12 +119,12 @@ namespace Aras.I18NUtils
 
 						if ( String.IsNullOrEmpty(datePattern) )
 						{
-							if ( DateTime.TryParse(val, enCi.DateTimeFormat, DateTimeStyles.AllowWhiteSpaces, out val_date) )
+							if ( DateTime.TryParse(val, localeCi.DateTimeFormat, DateTimeStyles.AllowWhiteSpaces, out val_date) )
 								status = true;
 						}
 						else
 						{
-							if ( DateTime.TryParseExact(val, datePattern, enCi.DateTimeFormat, DateTimeStyles.AllowWhiteSpaces, out val_date ) )
+							if ( DateTime.TryParseExact(val, datePattern, localeCi.DateTimeFormat, DateTimeStyles.AllowWhiteSpaces, out val_date ) )
 								status = true;
 						}
 						
@@ -160,7 +160,7 @@ namespace Aras.I18NUtils
 							}
 						}
 
-						result = parseFromDate(val_date, datePattern, enCi.DateTimeFormat );
+						result = parseFromDate(val_date, datePattern, localeCi.DateTimeFormat );
 					}
 					break;
 
@@ -170,7 +170,7 @@ namespace Aras.I18NUtils
 						decimal val_number;
 						// decimal is tried first to keep exact digits; double is the fallback for
 						// values outside decimal's range, such as 1e30.
-						bool status = decimal.TryParse(val,  NumberStyles.Number, enCi.NumberFormat, out val_number);
+						bool status = decimal.TryParse(val,  NumberStyles.Number, localeCi.NumberFormat, out val_number);
 						if ( status ) 
 						{
 							result = val_number.ToString( neutralCi.NumberFormat );
@@ -178,7 +178,7 @@ namespace Aras.I18NUtils
 						else
 						{
 							double val_number2;
-							status = double.TryParse(val,  NumberStyles.Number, enCi.NumberFormat, out val_number2);
+							status = double.TryParse(val,  NumberStyles.Number, localeCi.NumberFormat, out val_number2);
 							if ( status ) 
 							{
 								// "R" round-trips the double, so converting back gives the same
@@ -193,7 +193,7 @@ namespace Aras.I18NUtils
 						bool status = decimal.TryParse(val, NumberStyles.Number, neutralCi.NumberFormat, out val_number);
 						if ( status ) 
 						{
-							result = val_number.ToString( enCi.NumberFormat );
+							result = val_number.ToString( localeCi.NumberFormat );
 						}
 						else
 						{
@@ -201,7 +201,7 @@ namespace Aras.I18NUtils
 							status = double.TryParse(val, NumberStyles.Number, neutralCi.NumberFormat, out val_number2);
 							if ( status ) 
 							{
-								result = val_number2.ToString( "R", enCi.NumberFormat );
+								result = val_number2.ToString( "R", localeCi.NumberFormat );
 							}
 						}
 					}
@@ -213,7 +213,7 @@ namespace Aras.I18NUtils
 						double val_number;
 						// Float style allows exponents such as "1.5E3", which Number style used
 						// for decimals does not.
-						bool status = double.TryParse(val,  NumberStyles.Float, enCi.NumberFormat, out val_number);
+						bool status = double.TryParse(val,  NumberStyles.Float, localeCi.NumberFormat, out val_number);
 						if ( status ) 
 						{
 							result = val_number.ToString( "R", neutralCi.NumberFormat );
@@ -225,7 +225,7 @@ namespace Aras.I18NUtils
 						bool status = double.TryParse(val, NumberStyles.Float, neutralCi.NumberFormat, out val_number);
 						if ( status ) 
 						{
-							result = val_number.ToString( "R", enCi.NumberFormat );
+							result = val_number.ToString( "R", localeCi.NumberFormat );
 						}
 					}
 					break;

@@ -19,7 +19,7 @@ namespace Aras.IOM
         /// Cache of I18NSessionContext objects keyed by the server's validate-user XML, so each
         /// distinct login result is parsed only once.
         /// </summary>
-        private Hashtable _i18nscH = new Hashtable();
+        private Hashtable _i18nSessionContexts = new Hashtable();
 
 		/// <summary>
 		/// Constructor.
@@ -144,9 +144,9 @@ namespace Aras.IOM
 
 			// The path accepts the SOAP envelope namespace or no namespace, so faults still match
 			// if a prefix is dropped.
-			XmlNode env = xd.SelectSingleNode("*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Fault' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]");
+			XmlNode fault = xd.SelectSingleNode("*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Fault' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]");
 
-            XmlNode fs = env.AppendChild(xd.CreateElement("faultstring"));
+            XmlNode fs = fault.AppendChild(xd.CreateElement("faultstring"));
             fs.InnerText = explanation;
 
             return o;
@@ -434,20 +434,20 @@ namespace Aras.IOM
 
 		public I18NSessionContext getI18NSessionContext()
 		{
-			string xml_dom = serverConnection.GetValidateUserXmlResult();
+			string validateUserXml = serverConnection.GetValidateUserXmlResult();
 			
 			// A null result is stored under the empty-string key, since Hashtable rejects null
 			// keys.
-			if ( xml_dom == null ) xml_dom = "";
+			if ( validateUserXml == null ) validateUserXml = "";
 				
 			// Check-then-add on a plain Hashtable; two threads running at once could both reach
 			// Add and one would throw on the duplicate key.
-			if ( ! _i18nscH.ContainsKey( xml_dom ) )
+			if ( ! _i18nSessionContexts.ContainsKey( validateUserXml ) )
 			{
-				_i18nscH.Add( xml_dom, new I18NSessionContext( xml_dom ) );
+				_i18nSessionContexts.Add( validateUserXml, new I18NSessionContext( validateUserXml ) );
 			}
 			
-			return ( I18NSessionContext)_i18nscH[ xml_dom ] ;
+			return ( I18NSessionContext)_i18nSessionContexts[ validateUserXml ] ;
 		}
 	    
 		private Item _createItemFromDom(XmlDocument dom)

@@ -382,12 +382,12 @@ namespace Aras.IOM
             {
                 // ".//Relationships/Item" also reaches relationships nested under related items.
                 // Each one gets a new id and "add", so nothing in the copy keeps an existing id.
-                XmlNodeList relationshps = clonedItem.node.SelectNodes(".//Relationships/Item");
+                XmlNodeList relationships = clonedItem.node.SelectNodes(".//Relationships/Item");
             
-                for (int index=0; index<relationshps.Count; index++)
+                for (int index=0; index<relationships.Count; index++)
                 {
-                    ((XmlElement)relationshps[index]).SetAttribute("id", getNewID());
-                    ((XmlElement)relationshps[index]).SetAttribute("action", "add");
+                    ((XmlElement)relationships[index]).SetAttribute("id", getNewID());
+                    ((XmlElement)relationships[index]).SetAttribute("action", "add");
                 }
             }
 
@@ -880,7 +880,7 @@ namespace Aras.IOM
                 throw new Exception(NOT_AN_ITEM_EXCEPTION);
             
 
-            String propertVal = null;
+            String propertyValue = null;
             XmlElement propertyElem = (XmlElement)_getPropertyForLanguage(propertyName, lang);
             
 			int defaultOrTranslatedValuePresent = 0;
@@ -896,17 +896,17 @@ namespace Aras.IOM
                     subItem.dom = dom;
                     subItem.node = subItemNode;
                     
-                    propertVal = subItem.getID();
-                    defaultOrTranslatedValuePresent = propertVal.Length;
+                    propertyValue = subItem.getID();
+                    defaultOrTranslatedValuePresent = propertyValue.Length;
                 }
                 else
                 {
-                    propertVal = propertyElem.InnerText;
+                    propertyValue = propertyElem.InnerText;
 					// Plain text counts as present unless is_null="1" and the text is empty. An
 					// empty element without is_null returns "" rather than the default.
 					defaultOrTranslatedValuePresent =
 						(propertyElem.HasAttribute("is_null") && propertyElem.GetAttribute("is_null") == "1" &&
-						 propertVal.Length == 0)
+						 propertyValue.Length == 0)
 							? 0
 							: 1;
                 }
@@ -915,7 +915,7 @@ namespace Aras.IOM
             if (defaultOrTranslatedValuePresent == 0)
                 return defaultValue;
 
-            return propertVal;
+            return propertyValue;
         }
 
 
@@ -1173,12 +1173,12 @@ namespace Aras.IOM
                 //A single data point is present with only the value present
                 //Create an AML document for an item of the given type and append
                 //a node with the value
-                Item ritem2 = new Item(serverConnection, null, null, null);
-                ritem2.dom = new XmlDocument();
+                Item referencedItem = new Item(serverConnection, null, null, null);
+                referencedItem.dom = new XmlDocument();
                 // The result lives in its own document, so changes to it do not reach this item.
-                ritem2.dom.LoadXml(String.Format("<Item type='{0}' id='{1}'><id>{1}</id></Item>", type, propertyElem.InnerText));
-                ritem2.node = (System.Xml.XmlElement)ritem2.dom.SelectSingleNode("Item");
-                return ritem2;
+                referencedItem.dom.LoadXml(String.Format("<Item type='{0}' id='{1}'><id>{1}</id></Item>", type, propertyElem.InnerText));
+                referencedItem.node = (System.Xml.XmlElement)referencedItem.dom.SelectSingleNode("Item");
+                return referencedItem;
             }
             
             return null;
@@ -1720,11 +1720,11 @@ namespace Aras.IOM
                 //A single data point is present with only the value present
                 //Create an AML document for an item of the given type and append
                 //a node with the value
-                Item relDestItem2 = new Item(serverConnection, null, null, null);
-                relDestItem2.dom = new XmlDocument();
-                relDestItem2.dom.LoadXml(String.Format("<Item type='{0}' id='{1}'><id>{1}</id></Item>", type, relDestIDNode.InnerText));
-                relDestItem2.node = (XmlElement)relDestItem2.dom.SelectSingleNode("Item");
-                return relDestItem2;
+                Item referencedItem = new Item(serverConnection, null, null, null);
+                referencedItem.dom = new XmlDocument();
+                referencedItem.dom.LoadXml(String.Format("<Item type='{0}' id='{1}'><id>{1}</id></Item>", type, relDestIDNode.InnerText));
+                referencedItem.node = (XmlElement)referencedItem.dom.SelectSingleNode("Item");
+                return referencedItem;
             }
 
             return null;
@@ -1967,18 +1967,18 @@ namespace Aras.IOM
             {
                 // descendant-or-self includes the item itself and every nested Item, so nested
                 // items leave the collection along with their container.
-                XmlNodeList outOfLine = item.node.SelectNodes(".//descendant-or-self::Item");
-                foreach (XmlNode hashItem in outOfLine)
+                XmlNodeList nestedItems = item.node.SelectNodes(".//descendant-or-self::Item");
+                foreach (XmlNode hashItem in nestedItems)
                 {
                     hashOfItemsToDelete.Add(hashItem.GetHashCode(), hashItem);
                 }
             }
             else if (item._checkInternalStructure(NodeListAreItems))
             {
-                foreach (XmlElement checkKey in item.nodeList)
+                foreach (XmlElement memberNode in item.nodeList)
                 {
-                    XmlNodeList outOfLine2 = checkKey.SelectNodes(".//descendant-or-self::Item");
-                    foreach (XmlElement hashItem in outOfLine2)
+                    XmlNodeList nestedItems = memberNode.SelectNodes(".//descendant-or-self::Item");
+                    foreach (XmlElement hashItem in nestedItems)
                     {
                         // Collections can overlap or nest; without this check Hashtable.Add would
                         // throw on a duplicate key.
@@ -2012,29 +2012,29 @@ namespace Aras.IOM
             // The paths for the survivors are computed while the deleted nodes are still in the
             // document. Removing the nodes first would shift the element positions those paths
             // encode.
-            foreach (XmlNode outOfLine in nodeList)
+            foreach (XmlNode memberNode in nodeList)
             {
                 //keep only nodes that are not going to be deleted
-                if (hashOfItemsToDelete[outOfLine.GetHashCode()] == null)
+                if (hashOfItemsToDelete[memberNode.GetHashCode()] == null)
                 {
                     if (xpathBigNodeList.Length > 0)
                         xpathBigNodeList += "|";
-                    xpathBigNodeList += _buildItemXPath(outOfLine);
+                    xpathBigNodeList += _buildItemXPath(memberNode);
                 }
             }
             if (xpathBigNodeList.Length > 0)
             {
-                XmlNodeList theNodeList2 = dom.SelectNodes(xpathBigNodeList);
+                XmlNodeList remainingNodes = dom.SelectNodes(xpathBigNodeList);
                 // A single survivor turns the collection back into a single item: node is set and
                 // nodeList is cleared.
-                if (theNodeList2.Count == 1)
+                if (remainingNodes.Count == 1)
                 {
-                    node = (XmlElement)theNodeList2[0];
+                    node = (XmlElement)remainingNodes[0];
                     nodeList = null;
                 }
                 else
                 {
-                    nodeList = theNodeList2;
+                    nodeList = remainingNodes;
                 }
             }
             else
@@ -2047,8 +2047,8 @@ namespace Aras.IOM
             // Physical removal comes last, after the collection has been reselected.
             foreach (DictionaryEntry itemInHashToRemove in hashOfItemsToDelete)
             {
-                XmlNode myNode = (XmlNode)itemInHashToRemove.Value;
-                myNode.ParentNode.RemoveChild(myNode);
+                XmlNode nodeToRemove = (XmlNode)itemInHashToRemove.Value;
+                nodeToRemove.ParentNode.RemoveChild(nodeToRemove);
             }
             
             return;
@@ -3039,9 +3039,9 @@ namespace Aras.IOM
 				string vaultID = locatedRelNode.SelectSingleNode("related_id").InnerText;
 				Item queryVaultItem = this.newItem();
 				queryVaultItem.loadAML(string.Format("<Item type='Vault' id='{0}' action='get' select='vault_url' />", vaultID));
-				Item chielItem = queryVaultItem.apply();
-				if (chielItem.isError()) return null;
-				vaultRelatedItemNode = chielItem.node;
+				Item queryResultItem = queryVaultItem.apply();
+				if (queryResultItem.isError()) return null;
+				vaultRelatedItemNode = queryResultItem.node;
 			}
 
 			string vault_url = vaultRelatedItemNode.SelectSingleNode("vault_url").InnerText;
@@ -3191,11 +3191,11 @@ namespace Aras.IOM
 			Item vaultQueryItem = this.newItem();
 			// vaultId is null when no file passed the checks.
 			vaultQueryItem.loadAML(string.Format("<Item type='Vault' id='{0}' action='get' select='vault_url' />", vaultId));
-			Item chielItem = vaultQueryItem.apply();
-			if (chielItem.isError())
-				return chielItem;
+			Item queryResultItem = vaultQueryItem.apply();
+			if (queryResultItem.isError())
+				return queryResultItem;
 			
-			vaultURL = this._transformVaultURL(chielItem.getProperty("vault_url"));
+			vaultURL = this._transformVaultURL(queryResultItem.getProperty("vault_url"));
 			if (vaultURL == null)
 				return this.getInnovator().newError(string.Format("Failed to obtain vault URL for vault with ID='{0}'", vaultId));
 			
@@ -3247,19 +3247,19 @@ namespace Aras.IOM
 
         private XmlNode _createElementForLanguage(string pname, string lang)
         {
-            XmlNode createdItem;
+            XmlNode createdElement;
             // Only a language other than the session's gets an i18n-namespaced element. The
             // session language, or a null language, gets a plain element, which keeps create and
             // lookup consistent.
             if(lang!=null && parentInnovator.getI18NSessionContext()!=null && lang!=parentInnovator.getI18NSessionContext().GetLanguageCode())
             {
-                createdItem = dom.CreateElement("i18n", pname, InternalUtils.I18n_NS);
+                createdElement = dom.CreateElement("i18n", pname, InternalUtils.I18n_NS);
             }
             else
             {
-                createdItem = dom.CreateElement(pname);
+                createdElement = dom.CreateElement(pname);
             }
-            return node.AppendChild(createdItem);
+            return node.AppendChild(createdElement);
         }
         #endregion
 

@@ -39,13 +39,13 @@ namespace Aras.Utils
 
 			for (int i = 0; i < hash.Length; i++)
 			{
-				byte nibble = (byte)((hash[i] & 0xF0) >> 4);
-				byte nible = (byte)(hash[i] & 0x0F);
-				if (nibble < 10) formatted.Append((char)(48 + nibble));
-				else formatted.Append((char)(65 + (nibble - 10)));
+				byte highNibble = (byte)((hash[i] & 0xF0) >> 4);
+				byte lowNibble = (byte)(hash[i] & 0x0F);
+				if (highNibble < 10) formatted.Append((char)(48 + highNibble));
+				else formatted.Append((char)(65 + (highNibble - 10)));
 
-				if (nible < 10) formatted.Append((char)(48 + nible));
-				else formatted.Append((char)(65 + (nible - 10)));
+				if (lowNibble < 10) formatted.Append((char)(48 + lowNibble));
+				else formatted.Append((char)(65 + (lowNibble - 10)));
 			}
 
 			return formatted.ToString();

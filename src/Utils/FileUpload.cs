@@ -69,15 +69,15 @@ namespace Aras.Utils
 		/// </summary>
 		public string UploadFiles(Hashtable fileList, Hashtable clientData) {
 			
-			string brakeLine = BreakLine;
+			string breakLine = BreakLine;
 			StringBuilder requestContent = new StringBuilder();
 			StringBuilder respContent = new StringBuilder();
 			// Closing delimiter is the boundary line followed by "--" and CRLF.
-			string EndLine = brakeLine + "--" + "\r\n";
+			string EndLine = breakLine + "--" + "\r\n";
 			int requestContentLength = 0;
 			if(clientData != null) {
 				foreach(DictionaryEntry clientDataItem in clientData) {
-					requestContent.Append(brakeLine);
+					requestContent.Append(breakLine);
 					requestContent.Append("\r\n");
 					requestContent.Append("Content-Disposition: form-data; name=\"");
 					requestContent.Append(clientDataItem.Key);
@@ -101,7 +101,7 @@ namespace Aras.Utils
 					throw new IOException("File " + fileName + " does not exist");
 				}				
 				string filePackage = "";
-				filePackage += brakeLine + "\r\n";
+				filePackage += breakLine + "\r\n";
 				filePackage += "Content-Disposition: form-data; name=\"" + fileFieldName + "\""
 					+ "; filename=\"" + fileInfo.FullName + "\""  + "\r\n";
 				filePackage +=  "\r\n";
@@ -124,19 +124,19 @@ namespace Aras.Utils
 			req.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; MyIE2; .NET CLR 1.1.4322)";
 			// The header omits the two leading dashes, because each boundary line in the body is
 			// "--" plus the header value.
-			req.ContentType = "multipart/form-data; boundary=" + brakeLine.Substring(2);
+			req.ContentType = "multipart/form-data; boundary=" + breakLine.Substring(2);
 			byte[] bend = Encoding.UTF8.GetBytes(EndLine);
 			// This length and SendChunked are both set, so the computed byte count must match what
 			// is written below. Files that change size between counting and sending break that
 			// match.
 			req.ContentLength = requestContentLength + bend.Length;
-			using(Stream reqsrt = req.GetRequestStream()) {
-				reqsrt.Write(strBody, 0, strBody.Length);
-				reqsrt.Flush();
+			using(Stream requestStream = req.GetRequestStream()) {
+				requestStream.Write(strBody, 0, strBody.Length);
+				requestStream.Flush();
 				foreach(DictionaryEntry fileItem in fileFiles) {
 					byte[] fileData = Encoding.UTF8.GetBytes((string)fileItem.Value);
-					reqsrt.Write(fileData, 0, fileData.Length);
-					reqsrt.Flush();
+					requestStream.Write(fileData, 0, fileData.Length);
+					requestStream.Flush();
 					FileInfo fileInfoItem = (FileInfo)fileItem.Key;
 					// FileShare.ReadWrite lets the file be read while another process still has it
 					// open for writing.
@@ -146,15 +146,15 @@ namespace Aras.Utils
 							int chunk = reader.Read(buffer, 0, 1024);
 							if(chunk == 0)
 								break;
-							reqsrt.Write(buffer, 0, chunk);
+							requestStream.Write(buffer, 0, chunk);
 						}
-						reqsrt.Flush();
+						requestStream.Flush();
 						byte[] crlf = { 13, 10 }; //add a \r\n at the end of the file item
-						reqsrt.Write(crlf, 0, crlf.Length);
+						requestStream.Write(crlf, 0, crlf.Length);
 					}						
 				}
-				reqsrt.Write(bend, 0, bend.Length);
-				reqsrt.Flush();				
+				requestStream.Write(bend, 0, bend.Length);
+				requestStream.Flush();				
 			}
 			using(Stream reader = req.GetResponse().GetResponseStream()) {
 				using(StreamReader sreader = new StreamReader(reader, true)) {
