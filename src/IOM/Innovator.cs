@@ -144,7 +144,7 @@ namespace Aras.IOM
 
 			// The path accepts the SOAP envelope namespace or no namespace, so faults still match
 			// if a prefix is dropped.
-			XmlNode fault = xd.SelectSingleNode("*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Fault' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]");
+			XmlNode fault = xd.SelectSingleNode(Soap.EnvelopeBodyFaultXPath);
 
             XmlNode fs = fault.AppendChild(xd.CreateElement("faultstring"));
             fs.InnerText = explanation;
@@ -161,7 +161,7 @@ namespace Aras.IOM
             Item o = Item.Create(serverConnection);
             o.dom.LoadXml("<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:i18n=\"http://www.aras.com/I18N\"><SOAP-ENV:Body><Result /></SOAP-ENV:Body></SOAP-ENV:Envelope>");
             
-            XmlNode r = o.dom.SelectSingleNode("/*[local-name()='Envelope' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/*[local-name()='Body' and (namespace-uri()='http://schemas.xmlsoap.org/soap/envelope/' or namespace-uri()='')]/Result");
+            XmlNode r = o.dom.SelectSingleNode("/" + Soap.EnvelopeBodyXPath + "/Result");
             // InnerText escapes the text, so markup in it is stored as literal characters.
             r.InnerText = text;
 

@@ -29,9 +29,7 @@ namespace Aras.IOM
 
         public static readonly string XPathResult = "//Result";
         public static readonly string XPathResultItem = XPathResult + "/Item";
-        public static readonly string XPathFault = "/*[local-name()='Envelope' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
-			+ "/*[local-name()='Body' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]"
-			+ "/*[local-name()='Fault' and (namespace-uri()='" + InternalUtils.SoapEnvelopeNS + "' or namespace-uri()='')]";
+        public static readonly string XPathFault = "/" + Soap.EnvelopeBodyFaultXPath;
         private const string SERVER_RETURNS_FAULT_IN_INTERNAL_QUERY = "Server returns fault in internal query";
 
         private const int NodeDocMatch = 0x001;
@@ -3180,9 +3178,9 @@ namespace Aras.IOM
 			// the files. It is serialized after the checksum, size and id edits above, so it
 			// includes them.
 			string xml = String.Format("{0}<ApplyItem>{1}</ApplyItem>{2}",
-				"<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"" + InternalUtils.SoapEnvelopeNS + "\" xmlns:i18n=\"" + InternalUtils.I18n_NS + "\"><SOAP-ENV:Body>",
+				Soap.EnvelopeBodyStart,
 				node.OuterXml,
-				"</SOAP-ENV:Body></SOAP-ENV:Envelope>");
+				Soap.EnvelopeBodyEnd);
 			
 			headersHashTable.Add("XMLdata", xml);
 			

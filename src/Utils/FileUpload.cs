@@ -143,7 +143,7 @@ namespace Aras.Utils
 					using(Stream reader = new FileStream(fileInfoItem.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite)) {
 						byte[] buffer = new byte[1024];
 						while(true) {
-							int chunk = reader.Read(buffer, 0, 1024);
+							int chunk = reader.Read(buffer, 0, buffer.Length);
 							if(chunk == 0)
 								break;
 							requestStream.Write(buffer, 0, chunk);
