@@ -4,7 +4,6 @@ namespace Aras.IOM
 {
 	internal class InternalUtils
 	{
-		internal const string SoapEnvelopeNS = Soap.SoapEnvUri;
 		internal const string I18n_NS = Soap.I18NNamespaceUri;
 
 		internal static XmlDocument CreateXmlDocument()
